@@ -89,7 +89,8 @@ namespace ValheimRadioMod
         private int ExtractOrder(string name)
         {
             var m = Regex.Match(name, @"^(\d+)");
-            return m.Success ? int.Parse(m.Value) : int.MaxValue;
+            // A prefix too large for an int also sorts last.
+            return m.Success && int.TryParse(m.Value, out int order) ? order : int.MaxValue;
         }
 
         private IEnumerator LoadAllTracksDelayed()
