@@ -37,7 +37,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         /// <summary>The path of the DLL the plug-in was loaded from.</summary>
         public string Location { get; internal set; }
     }
@@ -75,7 +74,7 @@ namespace BepInEx.Bootstrap
                 {
                     var metadata = type.GetCustomAttribute<BepInPlugin>();
                     if (metadata == null) continue;
-                    loading = new PluginInfo { Metadata = metadata, Location = dll };
+                    loading = new PluginInfo { Location = dll };
                     plugins.Add((BaseUnityPlugin)new GameObject(metadata.GUID).AddComponent(type));
                     loading = null;
                 }
