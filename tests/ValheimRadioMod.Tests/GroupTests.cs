@@ -9,6 +9,15 @@ namespace ValheimRadioMod.Tests
         private static string[] CardRows() => GUI.Drawn.Where(d => d.Kind == "button").Select(d => d.Text).ToArray();
         private static string SelectedRow() => GUI.Drawn.Single(d => d.Kind == "button" && d.Highlighted).Text;
 
+        /// <summary>Presses the named key, or clicks the card's row with the left or right button.</summary>
+        private static void PressOrClick(string action, string row)
+        {
+            if (action.EndsWith("click"))
+                Assert.True(Event.Click(row, action == "click" ? 0 : 1));
+            else
+                Host.Press(System.Enum.Parse<KeyCode>(action));
+        }
+
         private static RadioBehaviour OpenCard(params string[] otherGroups)
         {
             Host.StartWithStations();
@@ -89,10 +98,7 @@ namespace ValheimRadioMod.Tests
             var radio = OpenCard();
             Host.Press(KeyCode.DownArrow);
 
-            if (confirm == "click")
-                Assert.True(Event.Click("Travel", 0));
-            else
-                Host.Press(System.Enum.Parse<KeyCode>(confirm));
+            PressOrClick(confirm, "Travel");
             PlayerLoop.Run(0.5);
 
             Assert.Equal("Travel", radio.Group);
@@ -110,10 +116,7 @@ namespace ValheimRadioMod.Tests
             radio.SetGroup("Kitchen");
             Host.Press(KeyCode.DownArrow);
 
-            if (remove == "rightclick")
-                Assert.True(Event.Click("Kitchen", 1));
-            else
-                Host.Press(System.Enum.Parse<KeyCode>(remove));
+            PressOrClick(remove, "Kitchen");
             PlayerLoop.Run(0.04);
 
             Assert.All(RadioBehaviour.AllRadios, r => Assert.Equal("", r.Group));
