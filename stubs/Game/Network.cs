@@ -43,8 +43,7 @@ public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private double clock;
-    private readonly List<(ZDO zdo, GameObject prefab)> saved = new List<(ZDO, GameObject)>();
-    private readonly Dictionary<ZDO, GameObject> loaded = new Dictionary<ZDO, GameObject>();
+    private readonly List<(ZDO zdo, GameObject prefab, GameObject obj)> placed = new List<(ZDO, GameObject, GameObject)>();
 
     private void Awake()
     {
@@ -64,10 +63,7 @@ public class ZNet : MonoBehaviour
         var obj = Object.Instantiate(prefab);
         var view = obj.GetComponent<ZNetView>();
         if (view != null && view.m_persistent)
-        {
-            saved.Add((view.GetZDO(), prefab));
-            loaded[view.GetZDO()] = obj;
-        }
+            placed.Add((view.GetZDO(), prefab, obj));
         return obj;
     }
 
@@ -77,14 +73,15 @@ public class ZNet : MonoBehaviour
     /// </summary>
     public List<GameObject> Reload()
     {
-        foreach (var obj in loaded.Values)
+        foreach (var (_, _, obj) in placed)
             Object.Destroy(obj);
-        foreach (var (zdo, prefab) in saved)
+        for (int i = 0; i < placed.Count; i++)
         {
+            var (zdo, prefab, _) = placed[i];
             ZNetView.initZDO = zdo;
-            loaded[zdo] = Object.Instantiate(prefab);
+            placed[i] = (zdo, prefab, Object.Instantiate(prefab));
             ZNetView.initZDO = null;
         }
-        return saved.Select(s => loaded[s.zdo]).ToList();
+        return placed.Select(p => p.obj).ToList();
     }
 }
