@@ -86,12 +86,12 @@ public static class DurationReader
             {
                 br.ReadBytes(3);
                 // The ID3 tag size uses 7 bits per byte. The tag body starts after its 10-byte
-                // header, hence 10 + v.
-                int v = ((br.ReadByte() & 0x7F) << 21) |
-                        ((br.ReadByte() & 0x7F) << 14) |
-                        ((br.ReadByte() & 0x7F) << 7) |
-                        (br.ReadByte() & 0x7F);
-                fs.Position = 10 + v;
+                // header, hence 10 + tagSize.
+                int tagSize = ((br.ReadByte() & 0x7F) << 21) |
+                              ((br.ReadByte() & 0x7F) << 14) |
+                              ((br.ReadByte() & 0x7F) << 7) |
+                              (br.ReadByte() & 0x7F);
+                fs.Position = 10 + tagSize;
             }
             else
             {
@@ -114,10 +114,10 @@ public static class DurationReader
         }
     }
 
-    private static int GetBitrate(byte[] h)
+    private static int GetBitrate(byte[] header)
     {
         // Index 0 and index 15 map to 0, and the caller then keeps scanning.
-        int bitrateIndex = (h[2] >> 4) & 0x0F;
+        int bitrateIndex = (header[2] >> 4) & 0x0F;
         int[] tbl = { 0, 32, 40, 48, 56, 64, 80, 96, 112, 128, 160, 192, 224, 256, 320, 0 };
         return bitrateIndex < tbl.Length ? tbl[bitrateIndex] : 0;
     }
