@@ -102,9 +102,9 @@ namespace ValheimRadioMod
             if (!isOpen || displayGroups.Count == 0) return;
 
             float width = 300f;
-            float height = 26f;
+            float rowHeight = 26f;
             // Height is a 32 px title, 26 px per row and a 24 px hint. Three groups give 134 px.
-            float panelHeight = 32f + displayGroups.Count * height + 24f;
+            float panelHeight = 32f + displayGroups.Count * rowHeight + 24f;
             float x = (Screen.width - width) / 2f;
             float y = Screen.height * 0.3f;
 
@@ -112,7 +112,7 @@ namespace ValheimRadioMod
 
             for (int i = 0; i < displayGroups.Count; i++)
             {
-                Rect optionRect = new Rect(x + 8f, y + 30f + i * height, width - 16f, height - 2f);
+                Rect optionRect = new Rect(x + 8f, y + 30f + i * rowHeight, width - 16f, rowHeight - 2f);
                 GUI.backgroundColor = (i == selectedIndex) ? new Color(1f, 0.9f, 0.4f) : Color.white;
 
                 if (GUI.Button(optionRect, displayGroups[i]))
