@@ -126,7 +126,7 @@ namespace ValheimRadioMod
             var files = stationFiles[station];
             float totalDuration = 0f;
 
-            CurrentStationTracks = files.Count();
+            CurrentStationTracks = files.Count;
 
             for (int i = 0; i < files.Count; i++)
             {
